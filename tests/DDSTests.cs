@@ -43,5 +43,17 @@ namespace WCCC
       AssertBlock(file, 0, 0xF800);
       AssertBlock(file, 1, 0x001F);
     }
+
+    [Fact]
+    public void CreateReads24BitBitmapsWithPartialBlocks()
+    {
+      var b = new Bitmap(5, 3, PixelFormat.Format24bppRgb);
+      using (var g = Graphics.FromImage(b)) g.Clear(Color.Lime);
+      var file = Write(b);
+      Assert.Equal(16u, BitConverter.ToUInt32(file, 20));
+      Assert.Equal(128 + 16, file.Length);
+      AssertBlock(file, 0, 0x07E0);
+      AssertBlock(file, 1, 0x07E0);
+    }
   }
 }

@@ -96,7 +96,7 @@ namespace WCCC
     public static void Create(string fileName, Bitmap b)
     {
       var pitch = 0;
-      var bw = new BinaryWriter(new FileStream(fileName, FileMode.Create));
+      using var bw = new BinaryWriter(new FileStream(fileName, FileMode.Create));
       var fourcc = MKFOURCC('D', 'X', 'T', '1');
 
       // Write header

@@ -57,15 +57,15 @@ namespace WCCC
       var r = new Rectangle(0, 0, bm.Width, bm.Height);
       var bmData = bm.LockBits(r, ImageLockMode.ReadWrite, bm.PixelFormat);
       var ptr = bmData.Scan0;
-      var bmPad = bmData.Stride;
-      var pixels = new byte[bmPad * bm.Height];
+      var stride = bmData.Stride;
+      var pixels = new byte[stride * bm.Height];
       // Copies whole strides, including row padding; the loop below keeps only Width*bypp bytes of
       // each row so rows are tightly packed.
       Marshal.Copy(ptr, pixels, 0, pixels.Length);
       bm.UnlockBits(bmData);
       for (var i = 0; i < bm.Height; i++) {
         Array.Copy(pixels, idx, data, idx2, wb);
-        idx += bmPad;
+        idx += stride;
         idx2 += wb;
       }
       return data;

@@ -95,7 +95,6 @@ namespace WCCC
 
     public static void Create(string fileName, Bitmap b)
     {
-      var pitch = 0;
       using var bw = new BinaryWriter(new FileStream(fileName, FileMode.Create));
       var fourcc = MKFOURCC('D', 'X', 'T', '1');
 
@@ -108,7 +107,7 @@ namespace WCCC
       bw.Write(header.dwWidth = (uint)b.Width);
       // For DXT1 this is 8 bytes per 4x4 block, e.g. 256x256 gives 64*64*8 = 32768 bytes, stored
       // as the linear size.
-      pitch += Squish.GetStorageRequirements(b.Width, b.Height, SquishFlags.Dxt1 | SquishFlags.ColourMetricUniform | SquishFlags.ColourIterativeClusterFit);
+      var pitch = Squish.GetStorageRequirements(b.Width, b.Height, SquishFlags.Dxt1 | SquishFlags.ColourMetricUniform | SquishFlags.ColourIterativeClusterFit);
       bw.Write(header.dwPitchOrLinearSize = (uint)pitch);
       bw.Write(header.dwDepth = 0);
       bw.Write(header.dwMipMapCount = 1);

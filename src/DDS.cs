@@ -133,7 +133,6 @@ namespace WCCC
       // The header is 4 magic bytes plus 124 header bytes; this last reserved field completes the
       // 124.
       bw.Write((uint)0); // Final reserved header field
-      Squish.GetStorageRequirements(b.Width, b.Height, SquishFlags.Dxt1 | SquishFlags.ColourMetricUniform | SquishFlags.ColourIterativeClusterFit);
       var pixels = BitmapToByteArray(new Bitmap(b));
       // GDI+ stores 32-bit pixels as B,G,R,A, so swapping bytes 0 and 2 gives the R,G,B,A order
       // Squish reads. The stride of 4 holds because new Bitmap(b) is a 32-bit copy of any bitmap.

@@ -135,7 +135,7 @@ namespace WCCC
       bw.Write((uint)0); // Final reserved header field
       var pixels = BitmapToByteArray(new Bitmap(b));
       // GDI+ stores 32-bit pixels as B,G,R,A, so swapping bytes 0 and 2 gives the R,G,B,A order
-      // Squish reads. The stride of 4 holds because new Bitmap(b) is a 32-bit copy of any bitmap.
+      // Squish reads. The step of 4 holds because new Bitmap(b) is a 32-bit copy of any bitmap.
       Swap(ref pixels, pixels.Length / 4, 4, 0, 2);
       var dds = Squish.CompressImage(pixels, b.Width, b.Height, SquishFlags.Dxt1 | SquishFlags.ColourMetricUniform | SquishFlags.ColourIterativeClusterFit);
       bw.Write(dds);
